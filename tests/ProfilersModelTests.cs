@@ -1,0 +1,145 @@
+using System.Collections.Generic;
+using System.IO;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Configuration.Tests
+{
+	public class ProfilersModelTests : HostRegistry
+	{
+		const string AcmeEntry = "<Profiler Name=\"Acme\" Clsid=\"" + AcmeClsid + "\" DirectLaunch=\"false\"><EnvironmentList><ProfilerEnvronment Name=\"ACME_MODE\" TheValue=\"trace\" /></EnvironmentList></Profiler>";
+		const string ContosoEntry = "<Profiler Name=\"Contoso\" Clsid=\"" + ContosoClsid + "\" DirectLaunch=\"true\" />";
+
+		readonly List<string> statuses = new List<string>();
+
+		ProfilersModel NewModel()
+		{
+			ProfilersModel model = new ProfilersModel();
+			model.StatusEvent += statuses.Add;
+			return model;
+		}
+
+		[Fact]
+		public void LoadModel_ListsTheProfilersOfTheInstallFolder()
+		{
+			WriteProfilerList(AcmeEntry + ContosoEntry);
+
+			ProfilersModel model = NewModel();
+
+			Assert.Equal(new string[] { "Acme", "Contoso" }, model.ProfilerNames);
+			Assert.Null(model.GetException);
+		}
+
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void LoadModel_WithoutProductKeyOrFile_SaysWhyAndListsNothing(bool keyPresent)
+		{
+			WriteProfilerList(AcmeEntry);
+			if (keyPresent)
+			{
+				File.Delete(Path.Combine(InstallDir, "typemockconfig.xml"));
+			}
+			else
+			{
+				Registry.LocalMachine.DeleteSubKeyTree(ProductKey);
+			}
+
+			ProfilersModel model = NewModel();
+
+			Assert.IsType(keyPresent ? typeof(FileNotFoundException) : typeof(RegistrySecurityException), model.GetException);
+			Assert.Empty(model.ProfilerNames);
+		}
+
+		[Fact]
+		public void ShowOnlyAvailableProfilers_DropsUnregisteredProfilersAndIsSaved()
+		{
+			WriteProfilerList(ContosoEntry + AcmeEntry);
+			Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + ContosoClsid);
+			ProfilersModel model = NewModel();
+
+			model.ShowOnlyAvailableProfilers = true;
+			model.SaveModel();
+
+			Assert.Equal(new string[] { "Acme" }, model.ProfilerNames);
+			Assert.False(model.SelectByName("Contoso"));
+			Assert.True(model.SelectByName("Acme"));
+			Assert.Equal(1, model.LinkProfilerIndex);
+			Assert.Equal("Acme", model.GetSelectedProfilerName());
+			Assert.Equal(string.Empty, model.GetListOfRestrictedProfilers());
+			Assert.True(NewModel().ShowOnlyAvailableProfilers);
+		}
+
+		[Fact]
+		public void Link_NotDirect_RepointsTheProfilerAtTheLinkerUntilUnlinked()
+		{
+			WriteProfilerList(AcmeEntry);
+			ProfilersModel model = NewModel();
+
+			model.LinkProfilerIndex = 1;
+			model.Enabled = true;
+
+			string linker = @"CLSID\" + LinkerClsid + @"\InprocServer32";
+			Assert.Equal(LinkerDll, GetValue(Registry.ClassesRoot, @"CLSID\" + AcmeClsid + @"\InprocServer32", ""));
+			Assert.Equal(AcmeDll, GetValue(Registry.ClassesRoot, linker, "Reset"));
+			Assert.Equal(AcmeClsid, GetValue(Registry.ClassesRoot, linker, "ResetCLSID"));
+			Assert.Equal("ACME_MODE", GetValue(Registry.ClassesRoot, linker, "EnvName0"));
+			Assert.Equal("trace", GetValue(Registry.ClassesRoot, linker, "EnvValue0"));
+			Assert.Null(GetValue(Registry.LocalMachine, EnvironmentKey, "Cor_Profiler"));
+			Assert.True(model.ClsidIsValid);
+			Assert.Equal("Typemock Isolator linked with Acme, you can run your tests", statuses[statuses.Count - 1]);
+			ProfilersModel reloaded = NewModel();
+			Assert.True(reloaded.Enabled);
+			Assert.Equal("Acme", reloaded.GetSelectedProfilerName());
+
+			reloaded.Enabled = false;
+
+			Assert.Equal(AcmeDll, GetValue(Registry.ClassesRoot, @"CLSID\" + AcmeClsid + @"\InprocServer32", ""));
+			Assert.Equal(string.Empty, GetValue(Registry.ClassesRoot, linker, "Reset"));
+			Assert.Null(GetValue(Registry.ClassesRoot, linker, "EnvName0"));
+			Assert.Equal("Typemock Isolator is unlinked", statuses[statuses.Count - 1]);
+			Assert.False(NewModel().Enabled);
+		}
+
+		[Fact]
+		public void Link_Direct_WritesTheMachineProfilerValuesUntilUnlinked()
+		{
+			WriteProfilerList(AcmeEntry + ContosoEntry);
+			ProfilersModel model = NewModel();
+			model.LinkProfilerIndex = 1;
+			model.Enabled = true;
+
+			model.LinkProfilerIndex = 2;
+
+			Assert.Equal(AcmeDll, GetValue(Registry.ClassesRoot, @"CLSID\" + AcmeClsid + @"\InprocServer32", ""));
+			Assert.Null(GetValue(Registry.ClassesRoot, @"CLSID\" + LinkerClsid + @"\InprocServer32", "EnvName0"));
+			Assert.Equal("1", GetValue(Registry.LocalMachine, EnvironmentKey, "Cor_Enable_Profiling"));
+			Assert.Equal(LinkerClsid, GetValue(Registry.LocalMachine, EnvironmentKey, "Cor_Profiler"));
+			Assert.Equal(ContosoClsid, GetValue(Registry.LocalMachine, EnvironmentKey, "COR_PROFILER1"));
+			Assert.Equal("{E1A6A8C8-C7FA-4f97-843F-83F638EA4248}", GetValue(Registry.LocalMachine, EnvironmentKey, "COR_PROFILER2"));
+			Assert.Equal("Typemock Isolator linked with Contoso, you can run your tests", statuses[statuses.Count - 1]);
+			Assert.False(model.CanRemove(new Profiler(ContosoClsid, "Contoso", true)));
+
+			model.Enabled = false;
+
+			Assert.Null(GetValue(Registry.LocalMachine, EnvironmentKey, "Cor_Enable_Profiling"));
+			Assert.Null(GetValue(Registry.LocalMachine, EnvironmentKey, "Cor_Profiler"));
+			Assert.Null(GetValue(Registry.LocalMachine, EnvironmentKey, "COR_PROFILER1"));
+			Assert.Null(GetValue(Registry.LocalMachine, EnvironmentKey, "COR_PROFILER2"));
+		}
+
+		[Fact]
+		public void CheckForNewProfiler_ReportsAnUnlistedProfilerOfTheProcessOrMachine()
+		{
+			WriteProfilerList(AcmeEntry);
+			ProfilersModel model = NewModel();
+			const string unlisted = "{44444444-4444-4444-4444-444444444444}";
+
+			Assert.Null(model.CheckForNewProfiler());
+			SetValue(Registry.LocalMachine, EnvironmentKey, "COR_PROFILER", unlisted);
+			Assert.Equal(unlisted, model.CheckForNewProfiler());
+			System.Environment.SetEnvironmentVariable("COR_PROFILER", AcmeClsid);
+			Assert.Null(model.CheckForNewProfiler());
+		}
+	}
+}
