@@ -56,7 +56,7 @@ namespace Configuration
 		{
 			// The name falls back in order: VersionIndependentProgID, then ProgID, then the
 			// InprocServer32 path, and finally the clsid passed in.
-			string name = CLSID;
+			string name = null;
 			RegistryKey clsidKey = RegistryAccess.OpenSubKey(CLSIkey64, CLSID, false);
 			if (clsidKey == null)
 				clsidKey = RegistryAccess.OpenSubKey(CLSIkey32, CLSID, false);
@@ -83,7 +83,7 @@ namespace Configuration
 					}
 				}
 			}
-			return name;
+			return name == null ? CLSID : name;
 		}
 
 		public void SetProgramLocation64(string CLSID, string location)

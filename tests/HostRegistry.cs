@@ -51,7 +51,7 @@ namespace Configuration.Tests
 		{
 			Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\TypeMock", false);
 			Registry.LocalMachine.DeleteSubKeyTree(EnvironmentKey, false);
-			foreach (string clsid in new string[] { LinkerClsid, AcmeClsid, ContosoClsid })
+			foreach (string clsid in Registry.ClassesRoot.OpenSubKey("CLSID").GetSubKeyNames())
 			{
 				Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + clsid, false);
 			}

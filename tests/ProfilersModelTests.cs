@@ -52,6 +52,25 @@ namespace Configuration.Tests
 		}
 
 		[Fact]
+		public void AddProfiler_NamesARegisteredClsidFromItsRegistrationAndRefusesAnUnregisteredOne()
+		{
+			const string bare = "{55555555-5555-5555-5555-555555555555}";
+			Registry.ClassesRoot.CreateSubKey(@"CLSID\" + bare).Close();
+			SetValue(Registry.ClassesRoot, @"CLSID\" + ContosoClsid + @"\VersionIndependentProgID", "", "Contoso");
+			ProfilersModel model = NewModel();
+
+			Assert.True(model.AddProfiler(AcmeClsid));
+			Assert.True(model.AddProfiler(ContosoClsid));
+			Assert.True(model.AddProfiler(LinkerClsid));
+			Assert.True(model.AddProfiler(bare));
+			Assert.True(model.AddProfiler(bare, "Named", true));
+			Assert.False(model.AddProfiler("{99999999-9999-9999-9999-999999999999}"));
+			Assert.False(model.AddProfiler("{99999999-9999-9999-9999-999999999999}", "Named", true));
+
+			Assert.Equal(new string[] { "Acme.Profiler.1", "Contoso", LinkerDll, bare, "Named" }, model.ProfilerNames);
+		}
+
+		[Fact]
 		public void ShowOnlyAvailableProfilers_DropsUnregisteredProfilersAndIsSaved()
 		{
 			WriteProfilerList(ContosoEntry + AcmeEntry);
