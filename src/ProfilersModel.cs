@@ -95,6 +95,14 @@ namespace Configuration {
 
 		public void SaveModel()
 		{
+			XmlSerializer writer = new XmlSerializer(typeof(Profilers), new Type[]{ typeof(Profiler), typeof(ProfilerEnvronment)});
+			try {
+				using (FileStream file = new FileStream(Filename, FileMode.Create, FileAccess.Write)) {
+					writer.Serialize(file, profilers);
+				}
+			} catch (Exception exc) {
+				ex = exc;
+			}
 			try {
 				userSettings.Save();
 			} catch (Exception exc) {

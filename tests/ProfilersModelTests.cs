@@ -71,6 +71,41 @@ namespace Configuration.Tests
 		}
 
 		[Fact]
+		public void CommitCopy_FiresTheEventAndKeepsTheEditsForANewModel()
+		{
+			WriteProfilerList(AcmeEntry + ContosoEntry);
+			ProfilersModel model = NewModel();
+			int changes = 0;
+			model.ProfilersChangedEvent += delegate { changes++; };
+
+			Profilers copy = model.CopyProfilers();
+			copy.Remove(ContosoClsid);
+			Assert.True(copy.Add(LinkerClsid, "Linker", true));
+			Assert.Equal(new string[] { "Acme", "Contoso" }, model.ProfilerNames);
+			model.CommitCopy();
+
+			Assert.Equal(1, changes);
+			ProfilersModel reloaded = NewModel();
+			Assert.Equal(new string[] { "Acme", "Linker" }, reloaded.ProfilerNames);
+			Assert.Single(reloaded.CopyProfilers()[0].EnvironmentList);
+			Assert.Null(reloaded.GetException);
+		}
+
+		[Fact]
+		public void Valid_RefusesAnEmptyOrRepeatedName()
+		{
+			Profilers profilers = NewModel().CopyProfilers();
+			profilers.Add(AcmeClsid, "Acme", false);
+			Assert.True(profilers.Valid());
+
+			profilers.Add(ContosoClsid, "Acme", true);
+			Assert.False(profilers.Valid());
+			profilers.Remove(ContosoClsid);
+			profilers.Add(ContosoClsid, "", true);
+			Assert.False(profilers.Valid());
+		}
+
+		[Fact]
 		public void ShowOnlyAvailableProfilers_DropsUnregisteredProfilersAndIsSaved()
 		{
 			WriteProfilerList(ContosoEntry + AcmeEntry);
