@@ -403,8 +403,9 @@ namespace Configuration {
 					registry.SetAdditionalProfiling(clsids);
 				}
 
-				// Setting Enabled to false here re-enters Link to undo what was just written.
-				if (!ClsidIsValid && Enabled) {
+				// A linked profiler whose clsid is not registered is undone: setting Enabled to
+				// false here re-enters Link to undo what was just written.
+				if (!IsTypeMockOnly && !ClsidIsValid && Enabled) {
 					Enabled = false;
 				}
 			} 

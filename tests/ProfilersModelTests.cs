@@ -183,6 +183,45 @@ namespace Configuration.Tests
 		}
 
 		[Fact]
+		public void Link_ToAProfilerWhoseClsidIsNotRegistered_IsUndone()
+		{
+			WriteProfilerList(AcmeEntry);
+			Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + AcmeClsid);
+			ProfilersModel model = NewModel();
+			model.LinkProfilerIndex = 1;
+
+			model.Enabled = true;
+
+			Assert.False(model.Enabled);
+			Assert.Equal(string.Empty, GetValue(Registry.ClassesRoot, @"CLSID\" + LinkerClsid + @"\InprocServer32", "ResetCLSID"));
+			Assert.Equal("Typemock Isolator is unlinked", statuses[statuses.Count - 1]);
+		}
+
+		[Fact]
+		public void Enabled_WithNoOtherProfilerLinked_StaysEnabledUntilDisabled()
+		{
+			ProfilersModel model = NewModel();
+
+			model.LinkProfilerIndex = 0;
+			model.Enabled = true;
+
+			Assert.True(model.Enabled);
+			Assert.True(model.IsTypeMockOnly);
+			Assert.Equal("1", GetValue(Registry.LocalMachine, EnvironmentKey, "Cor_Enable_Profiling"));
+			Assert.Equal(LinkerClsid, GetValue(Registry.LocalMachine, EnvironmentKey, "Cor_Profiler"));
+			Assert.Equal("{E1A6A8C8-C7FA-4f97-843F-83F638EA4248}", GetValue(Registry.LocalMachine, EnvironmentKey, "COR_PROFILER1"));
+			Assert.Equal(new string[] { "Typemock Isolator enabled, you can now run your tests" }, statuses);
+			Assert.True(NewModel().Enabled);
+
+			model.Enabled = false;
+
+			Assert.Null(GetValue(Registry.LocalMachine, EnvironmentKey, "Cor_Enable_Profiling"));
+			Assert.Null(GetValue(Registry.LocalMachine, EnvironmentKey, "Cor_Profiler"));
+			Assert.Null(GetValue(Registry.LocalMachine, EnvironmentKey, "COR_PROFILER1"));
+			Assert.False(NewModel().Enabled);
+		}
+
+		[Fact]
 		public void CheckForNewProfiler_ReportsAnUnlistedProfilerOfTheProcessOrMachine()
 		{
 			WriteProfilerList(AcmeEntry);
