@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Configuration.Tests
@@ -44,6 +45,25 @@ namespace Configuration.Tests
 			Assert.Equal(2, Tml.CheckLicense(key, "Acme Ltd"));
 			Assert.False(Tml.Hel());
 			Assert.False(Tml.Hpl());
+		}
+
+		[Theory]
+		[InlineData("12")]
+		[InlineData("0X1")]
+		public void AutoRegistration_TakesInstallFolderLicenceAndCompanyFromTheEnvironment(string noRegistry)
+		{
+			PackManager.SetLicense(Product, "REGISTRY-KEY", "Registry Ltd");
+			Environment.SetEnvironmentVariable("TMOCK_NO_REGISTRY", noRegistry);
+			Environment.SetEnvironmentVariable("TM_INSTALLDIR", InstallDir);
+
+			PackManager.SetLicense(Product, MadeUpKey, "Acme Ltd");
+
+			Assert.Equal(MadeUpKey + "/Acme Ltd", Environment.GetEnvironmentVariable("TM_LICENSE") + "/" + Environment.GetEnvironmentVariable("TM_COMPANY_NAME"));
+			string licence, company;
+			PackManager.GetDetailsForPack(Product, out licence, out company);
+			Assert.Equal("REGISTRY-KEY/Registry Ltd", licence + "/" + company);
+			Registry.LocalMachine.DeleteSubKeyTree(ProductKey);
+			Assert.Null(new ProfilersModel().GetException);
 		}
 	}
 }

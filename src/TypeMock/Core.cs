@@ -69,7 +69,7 @@ namespace TypeMock
 
             if (value.StartsWith("0x") || value.StartsWith("0X"))
             {
-                value = value.TrimStart('0', 'x');
+                value = value.TrimStart('0', 'x', 'X');
             }
 
             if (Int32.Parse(value) > 0)
