@@ -187,9 +187,16 @@ namespace Configuration
 				// available count runs off the end of the list.
 				while(availableIndex< index)
 				{
-					if(Profiler.ClsidIsValid(((Profiler) profilers[pIndex]).Clsid))
+					try
 					{
-						availableIndex++;
+						if(Profiler.ClsidIsValid(((Profiler) profilers[pIndex]).Clsid))
+						{
+							availableIndex++;
+						}
+					}
+					catch (RegistrySecurityException)
+					{
+						// skip it, as CountProfilers does
 					}
 					pIndex ++;
 				}

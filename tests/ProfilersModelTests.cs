@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Xunit;
 
@@ -122,6 +124,35 @@ namespace Configuration.Tests
 			Assert.Equal("Acme", model.GetSelectedProfilerName());
 			Assert.Equal(string.Empty, model.GetListOfRestrictedProfilers());
 			Assert.True(NewModel().ShowOnlyAvailableProfilers);
+		}
+
+		[DllImport("libc")]
+		static extern int setfsuid(int fsuid);
+
+		[DllImport("libc")]
+		static extern int chmod(string path, int mode);
+
+		[Fact]
+		public void ShowOnlyAvailableProfilers_SkipsAProfilerWhoseKeyCannotBeRead()
+		{
+			WriteProfilerList(ContosoEntry + AcmeEntry);
+			SetValue(Registry.ClassesRoot, @"CLSID\" + ContosoClsid, "", "Contoso");
+			ProfilersModel model = NewModel();
+			model.ShowOnlyAvailableProfilers = true;
+			// Mono raises a security exception when the key's values file cannot be read; as root
+			// that takes another file system user.
+			chmod(Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"), "ClassesRoot", "clsid", ContosoClsid.ToLower(), "values.xml"), 0);
+			setfsuid(65534);
+			try
+			{
+				Assert.Equal(new string[] { "Acme" }, model.ProfilerNames);
+				Assert.True(model.SelectByName("Acme"));
+				Assert.Contains("In profiler Contoso", model.GetListOfRestrictedProfilers());
+			}
+			finally
+			{
+				setfsuid(0);
+			}
 		}
 
 		[Fact]
