@@ -82,6 +82,7 @@ namespace Configuration
 						subKey.Close();
 					}
 				}
+				clsidKey.Close();
 			}
 			return name == null ? CLSID : name;
 		}
@@ -108,6 +109,7 @@ namespace Configuration
 					inprocServer.SetValue("", location);
 					inprocServer.Close();
 				}
+				regKey.Close();
 			}
 		}
 

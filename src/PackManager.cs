@@ -65,6 +65,7 @@ namespace Configuration
 					{
 						tempList.Add(packNmae);
 					}
+					packKey.Close();
 				}
 			}
 		}
@@ -79,6 +80,7 @@ namespace Configuration
 				if (packKey != null)
 				{
 					tempList.Add(packNmae);
+					packKey.Close();
 				}
 			}
 		}

@@ -35,17 +35,17 @@ namespace Configuration {
 		public void SetAutoReg()
 		{
 			IsAutoReg = false;
-			// A decimal or 0x-prefixed value above zero turns on auto-registration; a non-numeric
+			// A decimal or 0x-prefixed hex value above zero turns on auto-registration; a non-numeric
 			// value makes int.Parse throw.
 			string noReg = System.Environment.GetEnvironmentVariable("TMOCK_NO_REGISTRY");
 			if (String.IsNullOrEmpty(noReg))
 				return;
+			System.Globalization.NumberStyles style = System.Globalization.NumberStyles.Integer;
 			if (noReg.StartsWith("0x") || noReg.StartsWith("0X")) {
-				// Trimming also strips leading zeros, so "0x0" becomes empty and int.Parse throws;
-				// the digits are still read as decimal.
-				noReg = noReg.TrimStart(new char[] { '0', 'x', 'X' });
+				noReg = noReg.Substring(2);
+				style = System.Globalization.NumberStyles.HexNumber;
 			}
-			if (int.Parse(noReg) > 0) {
+			if (int.Parse(noReg, style) > 0) {
 				IsAutoReg = true;
 			}
 			return;
